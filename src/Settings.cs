@@ -12,7 +12,7 @@ namespace MelveDex.Engine.Plugin.Velnemex
         internal static ISettingsService CreateSettings(ISettingsService settingsService)
         {
             settingsService.AddSetting(new Setting(
-                SettingType.ReceiptLineWidth, 
+                SettingType.ReceiptLineLength, 
                 "Number of characters in the receipt line",
                 40,
                 DataType.Integer, 
@@ -22,7 +22,7 @@ namespace MelveDex.Engine.Plugin.Velnemex
                 false));
 
             settingsService.AddSetting(new Setting(
-                SettingType.UserFieldDescription,
+                SettingType.UserText,
                 "User name displayed on receipt", 
                 "Demo Store", 
                 DataType.String, 
