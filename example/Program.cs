@@ -104,8 +104,9 @@ namespace Example
                     Console.WriteLine("session finish: " + await eft.FinishSessionAsync());
                     break;
                 case "set":
-                    settings.SetValue(Enum.Parse<SettingType>(words[1]), words[2]);
-                    Console.WriteLine(words[1] + " = " + settings.GetValueString(Enum.Parse<SettingType>(words[1])));
+                    var settingType = Enum.Parse<SettingType>(words[1]);
+                    settings.SetValue(settingType, words[2]);
+                    Console.WriteLine(words[1] + " = " + settings.GetValueString(settingType));
                     break;
                 default:
                     Console.WriteLine("unknown command: " + words[0]);
