@@ -249,8 +249,10 @@ namespace MelveDex.Engine.Plugin.Velnemex.Tests
             Assert.Equal(AuthorizationStatus.Approved, (await PurchaseAsync(100m)).AuthorizationStatus);
         }
 
-        [Fact]
-        public async Task ReplyThatIsNotJsonIsUnknown()
+        /// <summary>
+        /// A terminal that answers each request with the next of the given lines.
+        /// </summary>
+        private void AnswerWith(params string[] replies)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -258,12 +260,32 @@ namespace MelveDex.Engine.Plugin.Velnemex.Tests
             _ = Task.Run(async () =>
             {
                 var stream = (await listener.AcceptTcpClientAsync()).GetStream();
-                await new StreamReader(stream).ReadLineAsync();
-                await stream.WriteAsync(Encoding.UTF8.GetBytes("not json\n"));
+                listener.Stop();
+                var reader = new StreamReader(stream);
+                foreach (var reply in replies)
+                {
+                    await reader.ReadLineAsync();
+                    await stream.WriteAsync(Encoding.UTF8.GetBytes(reply + "\n"));
+                }
             });
+        }
+
+        private const string Properties = "{\"message_type\":\"ok\",\"data\":{\"currency_code\":\"NOK\"}}";
+
+        [Fact]
+        public async Task ReplyThatIsNotJsonIsUnknown()
+        {
+            AnswerWith("not json");
             var error = await Assert.ThrowsAsync<EFTException>(() => PurchaseAsync(100m));
-            listener.Stop();
             Assert.Equal(EFTException.EFTErrorCode.Unknown, error.ErrorCode);
+        }
+
+        [Fact]
+        public async Task ExchangeEndingOnAnEventWithoutTextIsAnUnknownError()
+        {
+            AnswerWith(Properties, "{\"message_type\":\"event\",\"data\":{\"event_id\":\"825\"}}");
+            var response = await PurchaseAsync(100m);
+            Assert.Equal((AuthorizationStatus.Failed, "Unknown error"), (response.AuthorizationStatus, response.EftMessage));
         }
 
         #endregion

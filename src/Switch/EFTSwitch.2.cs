@@ -490,7 +490,7 @@ namespace MelveDex.Engine.Plugin.Velnemex.Switch
             }
             if (jsonResponse != null && jsonResponse.message_type.Equals("event"))
             {
-                errorMsg = jsonResponse.data["event_text"];
+                errorMsg = GetDictionaryValue(jsonResponse.data, "event_text");
             }
             if (string.IsNullOrWhiteSpace(errorMsg))
             {
