@@ -288,6 +288,15 @@ namespace MelveDex.Engine.Plugin.Velnemex.Tests
             Assert.Equal((AuthorizationStatus.Failed, "Unknown error"), (response.AuthorizationStatus, response.EftMessage));
         }
 
+        [Fact]
+        public async Task ReceiptWithoutCurrencyAndTotalTextsIsStillLaidOut()
+        {
+            AnswerWith(Properties, "{\"message_type\":\"ok\",\"data\":{\"transaction_status\":\"0\"},\"receipt\":{}}");
+            var sale = await PurchaseAsync(100m);
+            Assert.Equal(AuthorizationStatus.Approved, sale.AuthorizationStatus);
+            Assert.Contains(new string(' ', 40), sale.CustomerReceipt.Lines.Select(line => line.Line));
+        }
+
         #endregion
     }
 }

@@ -758,15 +758,16 @@ namespace MelveDex.Engine.Plugin.Velnemex.Switch
         /// <summary>
         /// Right-aligns the value so the line fills ReceiptLineLength. With length 32, "TVR:" is
         /// followed by the value padded to 28 characters. A value that is too long is kept whole
-        /// and overruns the width. A left part longer than the width makes PadLeft throw.
+        /// and overruns the width. A left part longer than the width makes PadLeft throw. A missing
+        /// (null) part counts as empty.
         /// </summary>
         private EFT.ReceiptLine CreateStringWithTextAlignedToLeftAndRightEdge(string left, string right)
         {
-            var leftLength = left.Length;
+            var leftLength = left?.Length ?? 0;
 
             var leftRightSpace = eaManagement.settingsService.GetValueInt(SettingType.ReceiptLineLength);
             var rightPadding = leftRightSpace - leftLength;
-            string paddedRightSide = right.PadLeft(rightPadding);
+            string paddedRightSide = (right ?? string.Empty).PadLeft(rightPadding);
             return new EFT.ReceiptLine() { Line = left + paddedRightSide };
         }
 
