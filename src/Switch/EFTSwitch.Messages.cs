@@ -146,16 +146,16 @@ namespace MelveDex.Engine.Plugin.Velnemex.Switch
         private async Task<bool> CanVoidTransactionAsync(EFT.VoidRequest request)
         {
             Logger.Log(LoggingLevel.Debug, "EFT.CanVoidTransactionAsync");
-            var latestValidTransation = await GetTransactionAsync("");
+            var latestValidTransaction = await GetTransactionAsync("");
             // A null or zero request amount skips the amount check, meaning "void whatever the
             // last transaction was". Any other amount must equal the last TotalAmount exactly,
             // because partial voids cannot be done.
-            if (request.AmountBreakdown != null && request.AmountBreakdown.TotalAmount != 0.0M && latestValidTransation.AmountBreakdown.TotalAmount != request.AmountBreakdown.TotalAmount)
+            if (request.AmountBreakdown != null && request.AmountBreakdown.TotalAmount != 0.0M && latestValidTransaction.AmountBreakdown.TotalAmount != request.AmountBreakdown.TotalAmount)
             {
                 Logger.Log(LoggingLevel.Error, "Amount does not match the last transaction, VelneMex can't do a partial void. AmountBreakdown.TotalAmount");
                 throw new ArgumentException($"Amount does not match the last transaction, VelneMex can't do a partial void.", "AmountBreakdown.TotalAmount");
             }
-            if (latestValidTransation != null && latestValidTransation.EFTTransactionId == request.EFTTransactionId)
+            if (latestValidTransaction != null && latestValidTransaction.EFTTransactionId == request.EFTTransactionId)
             {
                 return true;
             }
@@ -765,8 +765,8 @@ namespace MelveDex.Engine.Plugin.Velnemex.Switch
         {
             var leftLength = left?.Length ?? 0;
 
-            var leftRightSpace = eaManagement.settingsService.GetValueInt(SettingType.ReceiptLineLength);
-            var rightPadding = leftRightSpace - leftLength;
+            var lineLength = eaManagement.settingsService.GetValueInt(SettingType.ReceiptLineLength);
+            var rightPadding = lineLength - leftLength;
             string paddedRightSide = (right ?? string.Empty).PadLeft(rightPadding);
             return new EFT.ReceiptLine() { Line = left + paddedRightSide };
         }
@@ -780,9 +780,9 @@ namespace MelveDex.Engine.Plugin.Velnemex.Switch
         private EFT.ReceiptLine CenterString(string text)
         {
             var stringLength = text.Length;
-            var spaceBefore = eaManagement.settingsService.GetValueInt(SettingType.ReceiptLineLength);
-            var paddStart = (spaceBefore + stringLength) / 2;
-            string paddedString = text.PadLeft(paddStart);
+            var lineLength = eaManagement.settingsService.GetValueInt(SettingType.ReceiptLineLength);
+            var paddedLength = (lineLength + stringLength) / 2;
+            string paddedString = text.PadLeft(paddedLength);
             return new EFT.ReceiptLine() { Line = paddedString };
         }
 
@@ -818,11 +818,11 @@ namespace MelveDex.Engine.Plugin.Velnemex.Switch
         /// Adds a line only when both keys exist. The delimiter goes after the left value, for
         /// example "agreement_name:" followed by the number on the right.
         /// </summary>
-        private void AddLineToReceiptIfKeysFoundInJsonWithJsonValueOnLeftEdgeAndJsonValueOnRightEdge(ref List<EFT.ReceiptLine> lines, ref Dictionary<string, string> data, string keyLeft, string keyRight, string deliminator = "")
+        private void AddLineToReceiptIfKeysFoundInJsonWithJsonValueOnLeftEdgeAndJsonValueOnRightEdge(ref List<EFT.ReceiptLine> lines, ref Dictionary<string, string> data, string keyLeft, string keyRight, string delimiter = "")
         {
             if (data.ContainsKey(keyRight) && data.ContainsKey(keyLeft))
             {
-                lines.Add(CreateStringWithTextAlignedToLeftAndRightEdge(data[keyLeft] + deliminator, data[keyRight]));
+                lines.Add(CreateStringWithTextAlignedToLeftAndRightEdge(data[keyLeft] + delimiter, data[keyRight]));
             }
 
         }
