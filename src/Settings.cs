@@ -16,7 +16,7 @@ namespace MelveDex.Engine.Plugin.Velnemex
                 "Number of characters in the receipt line",
                 40,
                 DataType.Integer, 
-                new Func<object, bool>(ValidateReceiptLineWidth),
+                ValidateReceiptLineWidth,
                 false, 
                 false,
                 false));
@@ -26,7 +26,7 @@ namespace MelveDex.Engine.Plugin.Velnemex
                 "User name displayed on receipt", 
                 "Demo Store", 
                 DataType.String, 
-                new Func<object, bool>(ValidateUserFieldOnReceipt),
+                ValidateUserFieldOnReceipt,
                 false,
                 false,
                 false));
@@ -39,7 +39,7 @@ namespace MelveDex.Engine.Plugin.Velnemex
         /// </summary>
         private static bool ValidateUserFieldOnReceipt(object value)
         {
-            string text = value.ToString();
+            value.ToString();
             return true;
         }
 

@@ -460,7 +460,7 @@ namespace MelveDex.Engine.Plugin.Velnemex.Switch
                     // The message is prefixed with the raw status code. For example, status "0"
                     // with text "X" becomes "(0) X".
                     response.EftMessage = $"({GetDictionaryValue(jsonResponse.data, "transaction_status")}) ";
-                    response.EftMessage += GetDictionaryValue(jsonResponse.receipt, "trx_status_merchant"); ;
+                    response.EftMessage += GetDictionaryValue(jsonResponse.receipt, "trx_status_merchant");
                     response.EFTTransactionId = GetDictionaryValue(jsonResponse.data, "retrieval_reference_number");
                     response.VerificationMethod = GetVerificationMethod(GetDictionaryValue(jsonResponse.data, "id_method"));
                     response.TenderType = GetTenderType(GetDictionaryValue(jsonResponse.data, "account_option"), GetDictionaryValue(jsonResponse.data, "transaction_type"));

@@ -383,7 +383,7 @@ namespace MelveDex.Engine.Plugin.Velnemex.Switch
             await Task.Run(() =>
             {
                 //Not Supported in VelneMex
-                Logger.Log(LoggingLevel.Debug, "Unsupported operation: " + "");
+                Logger.Log(LoggingLevel.Debug, "Unsupported operation: ");
                 throw new EFTException(EFTException.EFTErrorCode.NotSupported, "Send Batch is not supported by VelneMex");
             });
         }
